@@ -203,12 +203,12 @@ namespace NationalInstruments.VeriStand.UsiApi
             {
                 throw new ApplicationException(Properties.Resources.UnavailableMethod);
             }
-            // Size is never updated here, so this guard only blocks groups that already had
-            // channels; calling SetChannels twice on a new group is not caught.
             if (size > 0)
             {
                 throw new ApplicationException(Properties.Resources.AlreadySetChannels);
             }
+
+            size = usiChannels.Length;
 
             // The key array is replaced before the loop runs, so an exception part-way through
             // leaves later entries at zero.
