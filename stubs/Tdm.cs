@@ -200,7 +200,7 @@ namespace NI.USI
         public void CommitTransaction(int store)
         {
             CheckWritable();
-            if (store == 0 || store != storeKey)
+            if (store != storeKey)
             {
                 throw new ApplicationException("Unknown store " + store);
             }

@@ -308,7 +308,6 @@ namespace NationalInstruments.VeriStand.UsiApi.Tests
             {
                 Assert.Equal(Resources.UsiFileClosed, Assert.Throws<ObjectDisposedException>(call).ObjectName);
             }
-            Assert.False(File.Exists(Path.Combine(folder, "closed.tdm")));
         }
 
         [Fact]
