@@ -18,9 +18,6 @@ namespace NationalInstruments.VeriStand.UsiApi
         /// <param name="openMode">This is the method of opening a USI file.</param>
         public UsiFile(string filePath, string storeType, tUsiOpenMode openMode)
         {
-            // The Tdm is created before validation, so a bad path or store type throws with this
-            // object already allocated and not closed.
-            usi = new Tdm(clientId);
             isOpen = false;
             // The setter rejects every mode except READ and CREATE_OR_REPLACE before the file is
             // touched.
@@ -40,6 +37,9 @@ namespace NationalInstruments.VeriStand.UsiApi
                 throw new ArgumentException(Properties.Resources.EmptyStoreType);
             }
 
+            // Created after validation and closed on any failure below, so no caller is left
+            // without a reference to an open Tdm.
+            usi = new Tdm(clientId);
             try
             {
                 usi.Open(fullPath, storeType, openMode, out store, out root);
@@ -69,7 +69,13 @@ namespace NationalInstruments.VeriStand.UsiApi
             }
             catch (ApplicationException)
             {
+                usi.Close();
                 throw new ArgumentException(Properties.Resources.InvalidUsiFile, filePath);
+            }
+            catch
+            {
+                usi.Close();
+                throw;
             }
         }
 
@@ -80,12 +86,12 @@ namespace NationalInstruments.VeriStand.UsiApi
         /// <param name="openMode">This is the method of opening a USI file</param>
         public UsiFile(string filePath, tUsiOpenMode openMode)
         {
-            usi = new Tdm(clientId);
             isOpen = false;
             UsiOpenMode = openMode;
 
             String fullPath = CheckIfValidFilePath(filePath);
 
+            usi = new Tdm(clientId);
             try
             {
                 // The store type is detected by USI and written back into storeType.
@@ -111,7 +117,13 @@ namespace NationalInstruments.VeriStand.UsiApi
             {
                 // Unlike the other constructor, the error names the full path rather than the path
                 // the caller gave.
+                usi.Close();
                 throw new ArgumentException(Properties.Resources.InvalidUsiFile, fullPath);
+            }
+            catch
+            {
+                usi.Close();
+                throw;
             }
         }
 
