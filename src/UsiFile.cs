@@ -115,9 +115,9 @@ namespace NationalInstruments.VeriStand.UsiApi
             }
             catch (ApplicationException)
             {
+                usi.Close();
                 // Unlike the other constructor, the error names the full path rather than the path
                 // the caller gave.
-                usi.Close();
                 throw new ArgumentException(Properties.Resources.InvalidUsiFile, fullPath);
             }
             catch
