@@ -39,22 +39,21 @@ namespace NationalInstruments.VeriStand.UsiApi
             // it across calls on this channel.
             container = 0;  //container is set whenever doing a bulk data access call to the NI USI API
 
-            object name_object = parent.Parent.Usi.ElementGetPropertyValue(channel, "name");
-            object unitString_object = parent.Parent.Usi.ElementGetPropertyValue(channel, "unit_string");
-            name = name_object.ToString();
+            name = parent.Parent.Usi.ElementGetPropertyValue(channel, "name").ToString();
+            object unitStringObject = parent.Parent.Usi.ElementGetPropertyValue(channel, "unit_string");
             // Name now differs from the stored name whenever it had backslashes, so it cannot be
             // used to look the channel up again.
             name = name.Replace('\\', '/');  //replace back slashes with forward slashes as back slashes are not allowed in USI paths
 
             // Compares the text "System.Object" rather than the type; this is the same unset-value
             // test that GetPropertyValue makes with GetType.
-            if (unitString_object.ToString().Equals("System.Object"))
+            if (unitStringObject.ToString().Equals("System.Object"))
             {
                 unitString = String.Empty;
             }
             else
             {
-                unitString = unitString_object.ToString();
+                unitString = unitStringObject.ToString();
             }
 
             // dataCount is fixed at construction and is the bound that GetDataInternal checks

@@ -33,8 +33,7 @@ namespace NationalInstruments.VeriStand.UsiApi
             parent = usiFile;
             // ToString is called on the result, so a missing name throws a NullReferenceException
             // here.
-            object name_object = parent.Usi.ElementGetPropertyValue(channelGroup, "name");
-            name = name_object.ToString();
+            name = parent.Usi.ElementGetPropertyValue(channelGroup, "name").ToString();
             // Channel keys are captured once at construction, so channels added afterwards are not
             // seen by GetChannels.
             keyArray = parent.Usi.ElementGetRelations(channelGroup, "channels");

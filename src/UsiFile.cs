@@ -49,8 +49,7 @@ namespace NationalInstruments.VeriStand.UsiApi
                 // be false, which was set just above.
                 if (openMode == tUsiOpenMode.eUSI_OPENMODE_READ)
                 {
-                    object name_object = usi.ElementGetPropertyValue(root, "name");
-                    name = name_object.ToString();
+                    name = usi.ElementGetPropertyValue(root, "name").ToString();
                     keyArray = usi.ElementGetRelations(root, "channelgroups");
                     size = keyArray.Length;
                     fileTimestamp = ReadFileTimestamp();
@@ -100,8 +99,7 @@ namespace NationalInstruments.VeriStand.UsiApi
                 disposed = false;
                 if (openMode == tUsiOpenMode.eUSI_OPENMODE_READ)
                 {
-                    object name_object = usi.ElementGetPropertyValue(root, "name");
-                    name = name_object.ToString();
+                    name = usi.ElementGetPropertyValue(root, "name").ToString();
                     keyArray = usi.ElementGetRelations(root, "channelgroups");
                     size = keyArray.Length;
                     fileTimestamp = ReadFileTimestamp();
